@@ -32,6 +32,9 @@ $(NATIVE)/lib%.so: $(STUBS)/native/%.c
 $(STUBS)/.tools/pwsh:
 	dotnet tool install PowerShell --version 7.6.10 --tool-path $(STUBS)/.tools
 
+test: export BRALERO_SPOOL_DIR := $(RUN)/test/Spool
+test: export XDG_DATA_HOME := $(RUN)/test/home
+test: export BROWSER_LOG := $(RUN)/test/browser.log
 test: build
 	dotnet test tests/SignaturePrinter.Tests -nologo --no-build
 	xvfb-run -a mono $(XUNIT) tests/TrayApp.Tests/bin/Debug/net48/TrayApp.Tests.dll -noshadow

@@ -1,0 +1,102 @@
+using System.Diagnostics;
+using Microsoft.Extensions.Logging.Abstractions;
+using SignaturePrinter.Core;
+using SignaturePrinter.Watcher;
+using static SignaturePrinter.Tests.TestSupport;
+
+namespace SignaturePrinter.Tests;
+
+public class WatcherTests : IDisposable
+{
+    private static readonly string SharedDir = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BraleroSignPrinter");
+    private static readonly string Spool =
+        Environment.GetEnvironmentVariable("BRALERO_SPOOL_DIR") ?? "/tmp/BraleroSignPrinter/Spool";
+    private readonly string _watchDir = Directory.CreateTempSubdirectory().FullName;
+    private readonly string _suffix = Guid.NewGuid().ToString("N")[..8];
+    private readonly List<string> _cleanup = new();
+
+    public void Dispose()
+    {
+        File.Delete(Path.Combine(Spool, "sessions"));
+        foreach (var path in _cleanup)
+            if (Directory.Exists(path)) Directory.Delete(path, true); else File.Delete(path);
+    }
+
+    private FileDispatcherService StartService()
+    {
+        var service = new FileDispatcherService(NullLogger<FileDispatcherService>.Instance,
+            new WatcherConfig { WatchDirectories = { _watchDir } });
+        service.StartAsync(CancellationToken.None).Wait();
+        return service;
+    }
+
+    private void Print(string pdf, string user, string document)
+    {
+        using var print = Process.Start(Path.Combine(RepoRoot, "stubs", "bin", "bralero-print"), new[] { pdf, user, document, _watchDir });
+        print.WaitForExit();
+        Assert.Equal(0, print.ExitCode);
+    }
+
+    [Fact]
+    public void Printed_pdfs_reach_the_users_of_their_print_jobs_in_order_with_the_document_names()
+    {
+        var pdf = MakePdf(Path.Combine(_watchDir, "source.pdf.tmp"), "Offer");
+        string alice = "alice-" + _suffix, bob = "bob-" + _suffix;
+        _cleanup.Add(Path.Combine(SharedDir, "Users", alice));
+        _cleanup.Add(Path.Combine(SharedDir, "Users", bob));
+        using var service = StartService();
+
+        Print(pdf, alice, "Offer for Alice");
+        Print(pdf, bob, "Offer for Bob");
+
+        foreach (var (user, document) in new[] { (alice, "Offer for Alice"), (bob, "Offer for Bob") })
+        {
+            var userDir = Path.Combine(SharedDir, "Users", user);
+            WaitFor(() => Directory.Exists(userDir) && Directory.GetFiles(userDir, "*.docname").Length == 1);
+            var dispatched = Assert.Single(Directory.GetFiles(userDir, "*.pdf"));
+            Assert.Matches(@"print-\d{8}-\d{6}-\d{3}\.pdf$", dispatched);
+            Assert.Equal(document, File.ReadAllText(dispatched + ".docname"));
+        }
+        Assert.Empty(Directory.GetFiles(_watchDir, "*.pdf"));
+    }
+
+    [Fact]
+    public void Pdfs_without_a_print_job_go_to_the_single_session_user_or_are_parked_when_there_is_none()
+    {
+        var mine = MakePdf(Path.Combine(_watchDir, $"scan-{_suffix}.pdf"), "Scan");
+        var mineTarget = Path.Combine(SharedDir, "Users", Environment.UserName, Path.GetFileName(mine));
+        _cleanup.Add(mineTarget);
+        using (StartService())
+            WaitFor(() => File.Exists(mineTarget));
+
+        File.WriteAllText(Path.Combine(Spool, "sessions"), "");
+        var orphan = MakePdf(Path.Combine(_watchDir, $"orphan-{_suffix}.pdf"), "Nobody's");
+        var parked = Path.Combine(SharedDir, "Users", "_unknown", Path.GetFileName(orphan));
+        _cleanup.Add(parked);
+        using (StartService())
+            WaitFor(() => File.Exists(parked));
+        Assert.EndsWith($"|{Path.GetFileName(orphan)}|{parked}", File.ReadAllText(Path.Combine(SharedDir, "dispatch-error.txt")));
+    }
+
+    [Fact]
+    public void Jobs_leaving_the_spooler_queue_are_claimed_first_in_first_out()
+    {
+        const string printer = "Tracker Test Printer";
+        using var tracker = new SpoolerJobTracker(NullLogger.Instance, printer);
+        Assert.True(tracker.Start());
+        var queue = Path.Combine(Spool, printer);
+        File.WriteAllText(Path.Combine(queue, "7.job"), "7\nOFFICE\\ann\nFirst\n");
+        File.WriteAllText(Path.Combine(queue, "8.job"), "8\nbob\nSecond\n");
+        Thread.Sleep(600);
+        File.Delete(Path.Combine(queue, "7.job"));
+        Thread.Sleep(600);
+        File.Delete(Path.Combine(queue, "8.job"));
+
+        Assert.True(tracker.TryClaimNextJob(TimeSpan.FromSeconds(5), out var first));
+        Assert.True(tracker.TryClaimNextJob(TimeSpan.FromSeconds(5), out var second));
+        Assert.Equal((7u, "ann", "First"), (first!.JobId, first.UserName, first.DocumentName));
+        Assert.Equal((8u, "bob", "Second"), (second!.JobId, second.UserName, second.DocumentName));
+        Assert.False(tracker.TryClaimNextJob(TimeSpan.FromMilliseconds(300), out _));
+    }
+}
