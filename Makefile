@@ -11,13 +11,13 @@ export BRALERO_WATCHER_PID_FILE := $(RUN)/watcher.pid
 export MONO_IOMAP := all
 export DOTNET_CLI_TELEMETRY_OPTOUT := 1
 TRAY := 002_SignaturePrinterTrayApp/bin/Debug/net48/SignaturePrinter.TrayApp.exe
-XUNIT := $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+XUNIT = $(shell dotnet nuget locals global-packages -l | sed 's/^[^/]*//')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 
 .PHONY: build test sign-server watcher tray
 
 build: $(NATIVE)/libwinspool.drv.so $(NATIVE)/libkernel32.dll.so $(NATIVE)/libwtsapi32.dll.so \
        $(NATIVE)/libbrowser-preload.so $(STUBS)/.tools/pwsh
-	dotnet build SignaturePrinter.sln -v q -nologo
+	dotnet build SignaturePrinter.sln -nologo -v q -clp:ErrorsOnly
 
 $(NATIVE)/lib%.drv.so: $(STUBS)/native/%.c $(STUBS)/native/spool.h
 	@mkdir -p $(NATIVE)
@@ -36,8 +36,9 @@ test: export BRALERO_SPOOL_DIR := $(RUN)/test/Spool
 test: export XDG_DATA_HOME := $(RUN)/test/home
 test: export BROWSER_LOG := $(RUN)/test/browser.log
 test: build
+	rm -rf $(RUN)/test && mkdir -p $(XDG_DATA_HOME)
 	dotnet test tests/SignaturePrinter.Tests -nologo --no-build
-	xvfb-run -a mono $(XUNIT) tests/TrayApp.Tests/bin/Debug/net48/TrayApp.Tests.dll -noshadow
+	LD_PRELOAD=$(NATIVE)/libbrowser-preload.so xvfb-run -a mono $(XUNIT) tests/TrayApp.Tests/bin/Debug/net48/TrayApp.Tests.dll -noshadow
 
 sign-server: build
 	dotnet stubs/SignServer/bin/Debug/net10.0/SignServer.dll --urls http://localhost:8180
