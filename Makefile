@@ -40,14 +40,14 @@ test: build
 	dotnet test tests/SignaturePrinter.Tests -nologo --no-build
 	LD_PRELOAD=$(NATIVE)/libbrowser-preload.so xvfb-run -a mono $(XUNIT) tests/TrayApp.Tests/bin/Debug/net48/TrayApp.Tests.dll -noshadow
 
-sign-server: build
+sign-server:
 	dotnet stubs/SignServer/bin/Debug/net10.0/SignServer.dll --urls http://localhost:8180
 
-watcher: build
+watcher:
 	@mkdir -p $(RUN)/Output
 	echo $$$$ > $(BRALERO_WATCHER_PID_FILE); exec dotnet 003_Watcher/bin/Debug/net10.0/SignaturePrinter.Watcher.dll
 
-tray: build
+tray:
 	xvfb-run -n 99 -s "-screen 0 1024x768x24 -ac" sh -c \
 	  'trayer --edge top --align right --widthtype pixel --width 64 --heighttype pixel --height 32 & \
 	   sleep 1; LD_PRELOAD=$(NATIVE)/libbrowser-preload.so exec mono $(TRAY)'
