@@ -76,7 +76,9 @@ public static class PortDiagnostics
     {
         var killed = 0;
         using var current = Process.GetCurrentProcess();
-        foreach (var process in Process.GetProcessesByName(current.ProcessName))
+        // Under Mono or "dotnet x.dll" other copies carry only the runtime's name, so off Windows
+        // every process is looked at.
+        foreach (var process in IsWindows ? Process.GetProcessesByName(current.ProcessName) : Process.GetProcesses())
         {
             using (process)
             {
@@ -102,12 +104,12 @@ public static class PortDiagnostics
     {
         using var current = Process.GetCurrentProcess();
         return process.Id != current.Id
-            && process.ProcessName == current.ProcessName
             && process.SessionId == current.SessionId
-            && CommandLine(process) == CommandLine(current);
+            && StartedAs(process) == StartedAs(current);
     }
 
-    private static string? CommandLine(Process process) => IsWindows
+    /// <summary>The program file on Windows; elsewhere the whole command line.</summary>
+    private static string? StartedAs(Process process) => IsWindows
         ? process.MainModule?.FileName
         : File.ReadAllText($"/proc/{process.Id}/cmdline");
 
