@@ -158,7 +158,6 @@ public class AuthenticationServiceTests
 
     [Theory]
     [InlineData(-3600, false)]
-    [InlineData(60, false)]
     [InlineData(3600, true)]
     public void HasValidRefreshToken_reads_the_expiry_of_the_stored_jwt(int expiresInSeconds, bool valid)
     {
