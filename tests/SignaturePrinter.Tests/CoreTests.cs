@@ -71,6 +71,9 @@ public class ConfigLoaderTests : IDisposable
 
 public class AuthenticationServiceTests
 {
+    public AuthenticationServiceTests() =>
+        Directory.CreateDirectory(Path.GetDirectoryName(AuthenticationService.GetRefreshTokenPath())!);
+
     internal static WatcherConfig Config() => new()
     {
         KeycloakAuthServerUrl = ServerUrl, KeycloakRealm = "bralero", ClientId = "sign-printer",

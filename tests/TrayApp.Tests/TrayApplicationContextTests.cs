@@ -23,11 +23,11 @@ public class TrayApplicationContextTests
         using (new TrayApplicationContext())
         {
             var printed = MakePdf(Path.Combine(queue, $"print-{Guid.NewGuid():N}.pdf"), "[[DocumentName=Tray test]]");
-            WaitFor(() => !File.Exists(printed), 60);
-            var uploaded = Regex.Match(ReadShared(log), $@"Upload succeeded, cockpit URL: ({ServerUrl}/cockpit/edit/\S+)");
-            Assert.True(uploaded.Success);
-            var cockpitUrl = uploaded.Groups[1].Value;
-            WaitFor(() => File.Exists(browserLog) && ReadShared(browserLog).Contains($"GET {cockpitUrl} -> 200 Tray test"));
+            var opened = Match.Empty;
+            WaitFor(() => File.Exists(browserLog) &&
+                (opened = Regex.Match(ReadShared(browserLog), $@"GET ({ServerUrl}/cockpit/edit/\S+) -> 200 Tray test")).Success, 60);
+            Assert.Contains("Upload succeeded, cockpit URL: " + opened.Groups[1].Value, ReadShared(log));
+            WaitFor(() => !File.Exists(printed));
 
             StopServer();
             var failing = MakePdf(Path.Combine(queue, $"print-{Guid.NewGuid():N}.pdf"), "text");
