@@ -16,6 +16,8 @@ public class WatcherTests : IDisposable
     private readonly string _suffix = Guid.NewGuid().ToString("N")[..8];
     private readonly List<string> _cleanup = new();
 
+    public WatcherTests() => Directory.CreateDirectory(Spool);
+
     public void Dispose()
     {
         File.Delete(Path.Combine(Spool, "sessions"));
