@@ -33,12 +33,8 @@ public class WatcherTests : IDisposable
         return service;
     }
 
-    private void Print(string pdf, string user, string document)
-    {
-        using var print = Process.Start(Path.Combine(RepoRoot, "stubs", "bin", "bralero-print"), new[] { pdf, user, document, _watchDir });
-        print.WaitForExit();
-        Assert.Equal(0, print.ExitCode);
-    }
+    private Process Print(string pdf, string user, string document) =>
+        Process.Start(Path.Combine(RepoRoot, "stubs", "bin", "bralero-print"), new[] { pdf, user, document, _watchDir })!;
 
     [Fact]
     public void Printed_pdfs_reach_the_users_of_their_print_jobs_in_order_with_the_document_names()
@@ -49,8 +45,11 @@ public class WatcherTests : IDisposable
         _cleanup.Add(Path.Combine(SharedDir, "Users", bob));
         using var service = StartService();
 
-        Print(pdf, alice, "Offer for Alice");
-        Print(pdf, bob, "Offer for Bob");
+        foreach (var print in new[] { Print(pdf, alice, "Offer for Alice"), Print(pdf, bob, "Offer for Bob") })
+        {
+            print.WaitForExit();
+            Assert.Equal(0, print.ExitCode);
+        }
 
         foreach (var (user, document) in new[] { (alice, "Offer for Alice"), (bob, "Offer for Bob") })
         {
