@@ -15,6 +15,9 @@ namespace SignaturePrinter.Tests;
 internal static class TestSupport
 {
     public static readonly string RepoRoot = FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
+    /// <summary>The folder the Watcher and the tray program share (user queues, dispatch-error.txt).</summary>
+    public static readonly string SharedDir = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BraleroSignPrinter");
     private static readonly Lazy<string> LazyServerUrl = new(StartServer);
     private static Process? _server;
 

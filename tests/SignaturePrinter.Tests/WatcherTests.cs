@@ -8,8 +8,6 @@ namespace SignaturePrinter.Tests;
 
 public class WatcherTests : IDisposable
 {
-    private static readonly string SharedDir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BraleroSignPrinter");
     private static readonly string Spool =
         Environment.GetEnvironmentVariable("BRALERO_SPOOL_DIR") ?? "/tmp/BraleroSignPrinter/Spool";
     private readonly string _watchDir = Directory.CreateTempSubdirectory().FullName;

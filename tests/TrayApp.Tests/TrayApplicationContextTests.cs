@@ -7,8 +7,6 @@ namespace SignaturePrinter.Tests;
 
 public class TrayApplicationContextTests
 {
-    private static readonly string SharedDir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BraleroSignPrinter");
     private static readonly string Log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "BraleroSignPrinter", "trayapp.log");
 
