@@ -54,7 +54,8 @@ public static class PortDiagnostics
         try
         {
             using var process = Process.GetProcessById(blocker.ProcessId);
-            if (!IsOwnLeftover(process))
+            using var current = Process.GetCurrentProcess();
+            if (!IsOwnLeftover(process, current))
             {
                 logger.LogInformation("Port blocker {Blocker} is not a leftover of this program; left running.", blocker);
                 return false;
@@ -84,7 +85,7 @@ public static class PortDiagnostics
             {
                 try
                 {
-                    if (!IsOwnLeftover(process)) continue;
+                    if (!IsOwnLeftover(process, current)) continue;
                     process.Kill();
                     process.WaitForExit(5000);
                     killed++;
@@ -100,13 +101,10 @@ public static class PortDiagnostics
     }
 
     /// <summary>Another process, in this session, started from the same program the same way.</summary>
-    private static bool IsOwnLeftover(Process process)
-    {
-        using var current = Process.GetCurrentProcess();
-        return process.Id != current.Id
-            && process.SessionId == current.SessionId
-            && StartedAs(process) == StartedAs(current);
-    }
+    private static bool IsOwnLeftover(Process process, Process current) =>
+        process.Id != current.Id
+        && process.SessionId == current.SessionId
+        && StartedAs(process) == StartedAs(current);
 
     /// <summary>The program file on Windows; elsewhere the whole command line.</summary>
     private static string? StartedAs(Process process) => IsWindows
