@@ -61,6 +61,37 @@ public class WatcherTests : IDisposable
     }
 
     [Fact]
+    public void A_pdf_written_slowly_is_dispatched_once_so_the_next_print_reaches_its_own_user()
+    {
+        string ann = "ann-" + _suffix, ben = "ben-" + _suffix;
+        var job = Path.Combine(Spool, "Bralero Sign Printer", "9000.job");
+        var slow = Path.Combine(_watchDir, $"slow-{_suffix}.pdf");
+        var content = File.ReadAllBytes(MakePdf(slow + ".tmp", "Slow"));
+        _cleanup.Add(Path.Combine(SharedDir, "Users", ann));
+        _cleanup.Add(Path.Combine(SharedDir, "Users", ben));
+        using var service = StartService();
+
+        Directory.CreateDirectory(Path.GetDirectoryName(job)!);
+        // The printer writes for seven seconds, so the PDF's Changed events come more than five seconds apart.
+        File.WriteAllText(job, $"9000\n{ann}\nSlow\n");
+        Thread.Sleep(600);
+        using (var output = new FileStream(slow, FileMode.CreateNew, FileAccess.Write, FileShare.ReadWrite))
+            foreach (var part in content.Chunk(content.Length / 18 + 1))
+            {
+                output.Write(part);
+                output.Flush();
+                Thread.Sleep(400);
+            }
+        Thread.Sleep(3000);
+        File.Delete(job);
+        Print(slow + ".tmp", ben, "For Ben").WaitForExit();
+
+        var benDir = Path.Combine(SharedDir, "Users", ben);
+        WaitFor(() => Directory.Exists(benDir) && Directory.GetFiles(benDir, "*.docname").Length == 1);
+        Assert.Equal("Slow", File.ReadAllText(Path.Combine(SharedDir, "Users", ann, Path.GetFileName(slow) + ".docname")));
+    }
+
+    [Fact]
     public void Pdfs_without_a_print_job_go_to_the_single_session_user_or_are_parked_when_there_is_none()
     {
         var mine = MakePdf(Path.Combine(_watchDir, $"scan-{_suffix}.pdf"), "Scan");

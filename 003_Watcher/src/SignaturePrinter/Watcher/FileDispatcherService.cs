@@ -196,8 +196,10 @@ public class FileDispatcherService : BackgroundService
             }
             catch { return; }
 
-            // Mark as seen so repeated events for the same file are skipped
-            _processedFiles[filePath] = now;
+            // Mark as seen so repeated events for the same file are skipped. The claim is atomic:
+            // of two events that both passed the check above, only one goes on.
+            if (!_processedFiles.TryAdd(filePath, now) && !_processedFiles.TryUpdate(filePath, now, lastProcessed))
+                return;
 
             _logger.LogInformation("New file detected: {File}", filePath);
 
@@ -211,6 +213,11 @@ public class FileDispatcherService : BackgroundService
             await _dispatchLock.WaitAsync();
             try
             {
+                // A later event for the same file has claimed it meanwhile, or it was dispatched
+                // already: only one handler claims a print job for one file.
+                if (!_processedFiles.TryGetValue(filePath, out var claimed) || claimed != now || !File.Exists(filePath))
+                    return;
+
                 DateTime fileTimeUtc;
                 try { fileTimeUtc = File.GetLastWriteTimeUtc(filePath); } catch { fileTimeUtc = DateTime.UtcNow; }
                 var (user, docName) = GetPrintJobOwner(filePath, fileTimeUtc);
