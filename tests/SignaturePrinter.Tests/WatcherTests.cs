@@ -92,6 +92,27 @@ public class WatcherTests : IDisposable
     }
 
     [Fact]
+    public void Nothing_is_dispatched_into_a_user_folder_that_links_elsewhere()
+    {
+        var pdf = MakePdf(Path.Combine(_watchDir, "source.pdf.tmp"), "Letter");
+        var elsewhere = Directory.CreateTempSubdirectory().FullName;
+        string carol = "carol-" + _suffix, dave = "dave-" + _suffix;
+        var link = Path.Combine(SharedDir, "Users", carol);
+        Directory.CreateDirectory(Path.Combine(SharedDir, "Users"));
+        Directory.CreateSymbolicLink(link, elsewhere);
+        _cleanup.AddRange(new[] { link, elsewhere, Path.Combine(SharedDir, "Users", dave) });
+        using var service = StartService();
+
+        Print(pdf, carol, "For Carol").WaitForExit();
+        Print(pdf, dave, "For Dave").WaitForExit();
+
+        var daveDir = Path.Combine(SharedDir, "Users", dave);
+        WaitFor(() => Directory.Exists(daveDir) && Directory.GetFiles(daveDir, "*.docname").Length == 1);
+        Assert.Empty(Directory.GetFiles(elsewhere));
+        Assert.Single(Directory.GetFiles(_watchDir, "print-*.pdf"));
+    }
+
+    [Fact]
     public void Pdfs_without_a_print_job_go_to_the_single_session_user_or_are_parked_when_there_is_none()
     {
         var mine = MakePdf(Path.Combine(_watchDir, $"scan-{_suffix}.pdf"), "Scan");

@@ -252,13 +252,14 @@ public class FileDispatcherService : BackgroundService
                 if (user != null)
                 {
                     var userDir = Path.Combine(UsersDir, user);
-                    Directory.CreateDirectory(userDir);
-                    SetDirUserAcl(userDir);
+                    if (Directory.CreateDirectory(userDir).LinkTarget != null)
+                        throw new IOException($"{userDir} links elsewhere; nothing is dispatched into it.");
+                    SetDirUserAcl(userDir, user);
                     var targetPath = Path.Combine(userDir, pdfFileName);
                     try
                     {
                         File.Move(effectivePath, targetPath);
-                        SetFileUserAcl(targetPath);
+                        SetFileUserAcl(targetPath, user);
                         // Write the application document name so Cockpit can display it
                         if (!string.IsNullOrWhiteSpace(docName))
                             File.WriteAllText(targetPath + ".docname", docName!);
@@ -273,7 +274,8 @@ public class FileDispatcherService : BackgroundService
                 {
                     // Park the file so the print job is not lost
                     var unknownDir = Path.Combine(UsersDir, "_unknown");
-                    Directory.CreateDirectory(unknownDir);
+                    if (Directory.CreateDirectory(unknownDir).LinkTarget != null)
+                        throw new IOException($"{unknownDir} links elsewhere; nothing is parked in it.");
                     var fallbackPath = Path.Combine(unknownDir, pdfFileName);
                     try
                     {
@@ -626,15 +628,15 @@ public class FileDispatcherService : BackgroundService
         }
     }
 
-    // Grants BUILTIN\Users full control on watcher-created files and directories so the signer
-    // (running as the signing user) can read and move them.
-    private void SetFileUserAcl(string filePath)
+    // Grants full control on watcher-created files so the signer (running as the signing user) can
+    // read and move them: BUILTIN\Users on the shared files, only that user on a file in their folder.
+    private void SetFileUserAcl(string filePath, string? userName = null)
     {
         try
         {
             var security = new FileSecurity();
             security.AddAccessRule(new FileSystemAccessRule(
-                new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+                userName != null ? new NTAccount(userName) : new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
                 FileSystemRights.FullControl,
                 AccessControlType.Allow));
             new FileInfo(filePath).SetAccessControl(security);
@@ -642,15 +644,17 @@ public class FileDispatcherService : BackgroundService
         catch { /* best effort */ }
     }
 
-    private void SetDirUserAcl(string dirPath)
+    // A user's folder: full control for that user alone, passed on to what is put in it. The users
+    // root: BUILTIN\Users may look in and make their own folder, and nothing is passed on.
+    private void SetDirUserAcl(string dirPath, string? userName = null)
     {
         try
         {
             var security = new DirectorySecurity();
             security.AddAccessRule(new FileSystemAccessRule(
-                new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
-                FileSystemRights.FullControl,
-                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                userName != null ? new NTAccount(userName) : new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+                userName != null ? FileSystemRights.FullControl : FileSystemRights.ReadAndExecute | FileSystemRights.CreateDirectories,
+                userName != null ? InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit : InheritanceFlags.None,
                 PropagationFlags.None,
                 AccessControlType.Allow));
             new DirectoryInfo(dirPath).SetAccessControl(security);
