@@ -394,7 +394,7 @@ public class FileDispatcherService : BackgroundService
             int totalScanned = 0;
             int printerMatched = 0;
             using var reader = new System.Diagnostics.Eventing.Reader.EventLogReader(query);
-            for (var ev = reader.ReadEvent(); ev != null; ev = reader.ReadEvent())
+            for (var ev = reader.ReadEvent(); ev != null; ev.Dispose(), ev = reader.ReadEvent())
             {
                 totalScanned++;
                 uint jobId;
