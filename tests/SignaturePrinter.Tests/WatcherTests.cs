@@ -150,4 +150,23 @@ public class WatcherTests : IDisposable
         Assert.Equal((8u, "bob", "Second"), (second!.JobId, second.UserName, second.DocumentName));
         Assert.False(tracker.TryClaimNextJob(TimeSpan.FromMilliseconds(300), out _));
     }
+
+    [Fact]
+    public void Jobs_queued_while_the_tracker_reads_the_queue_are_not_taken_for_completed()
+    {
+        const string printer = "Busy Test Printer";
+        using var tracker = new SpoolerJobTracker(NullLogger.Instance, printer);
+        Assert.True(tracker.Start());
+        var queue = Path.Combine(Spool, printer);
+        // Each round empties the queue, then queues 90 jobs at once: none of them has left it.
+        for (var round = 0; round <= 5; round++)
+        {
+            foreach (var job in Directory.GetFiles(queue, "*.job")) File.Delete(job);
+            while (tracker.TryClaimNextJob(TimeSpan.FromMilliseconds(500), out _)) { }
+            if (round == 5) break;
+            for (var id = 1; id <= 90; id++)
+                File.WriteAllText(Path.Combine(queue, $"{id}.job"), $"{id}\nann\nDocument {id}\n");
+            Assert.False(tracker.TryClaimNextJob(TimeSpan.FromMilliseconds(300), out _));
+        }
+    }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Microsoft.Extensions.Logging;
@@ -252,10 +253,12 @@ public sealed class SpoolerJobTracker : IDisposable
         var buffer = Marshal.AllocHGlobal((int)needed);
         try
         {
+            // A failed fetch (e.g. a job added since the size query made the buffer too small) is
+            // no empty queue: it throws, so no known job is taken for completed.
             if (!EnumJobs(_printerHandle, 0, 99, 1, buffer, needed, out _, out var count))
             {
                 _logger.LogDebug("EnumJobs failed (Win32={Err}).", Marshal.GetLastWin32Error());
-                return results;
+                throw new Win32Exception(Marshal.GetLastWin32Error());
             }
 
             var structSize = Marshal.SizeOf<JOB_INFO_1>();
