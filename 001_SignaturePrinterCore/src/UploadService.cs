@@ -84,9 +84,6 @@ public class UploadService : IDisposable
             try
             {
                 sidecarDocName = (await File.ReadAllTextAsync(sidecarPath)).Trim();
-                // The sidecar is deleted once read, so a retry of the same file no longer sees it.
-                // The name then falls back to the embedded value or the file name.
-                File.Delete(sidecarPath); // consume it
             }
             catch { sidecarDocName = null; }
         }
@@ -149,8 +146,8 @@ public class UploadService : IDisposable
             Encoding.UTF8,
             "application/json");
 
-        // The token is fetched on every attempt, after the file is read and the sidecar consumed,
-        // so those steps run even when no login exists.
+        // The token is fetched on every attempt, after the file and the sidecar are read, so those
+        // steps run even when no login exists.
         string? token = await _authService.GetAuthTokenAsync();
         if (string.IsNullOrEmpty(token))
         {
@@ -218,6 +215,8 @@ public class UploadService : IDisposable
         if (string.IsNullOrEmpty(guid))
             throw new Exception("No guid in response: " + rawBody);
 
+        // The sidecar is consumed only once the upload has succeeded, so a retry still reads it.
+        try { File.Delete(sidecarPath); } catch { }
         return guid;
     }
 
