@@ -108,8 +108,10 @@ internal class TrayApplicationContext : ApplicationContext
         _logger.LogInformation("TrayApp starting for user {User}", Environment.UserName);
         _logger.LogInformation("Per-user queue: {Dir}", UserQueueDir);
 
-        // Build context menu
+        // Build context menu. Its handle is made now, on this (the UI) thread, so InvokeUI can
+        // hand work to this thread before the menu is first opened.
         var contextMenu = new ContextMenuStrip();
+        _ = contextMenu.Handle;
 
         // Header with version
         var versionItem = new ToolStripMenuItem($"Bralero Sign Printer v{AppVersion}")
@@ -711,8 +713,8 @@ internal class TrayApplicationContext : ApplicationContext
     // so UI updates must go through the UI thread via BeginInvoke.
     private void InvokeUI(Action action)
     {
-        // InvokeRequired is false when the menu has no window handle yet, and then the action runs
-        // inline on the calling thread.
+        // The menu's handle is made in the constructor, so InvokeRequired is true on every other
+        // thread.
         if (_trayIcon.ContextMenuStrip?.InvokeRequired == true)
         {
             _trayIcon.ContextMenuStrip.BeginInvoke(action);
