@@ -516,7 +516,8 @@ internal class TrayApplicationContext : ApplicationContext
                 FileName = _lastCockpitUrl,
                 UseShellExecute = true
             });
-            BringBrowserToFront(browserProc);
+            // Waits for the browser window, so not on the UI thread.
+            _ = Task.Run(() => BringBrowserToFront(browserProc));
         }
         catch (Exception ex)
         {
@@ -534,7 +535,8 @@ internal class TrayApplicationContext : ApplicationContext
                 FileName = _cockpitBaseUrl,
                 UseShellExecute = true
             });
-            BringBrowserToFront(browserProc);
+            // Waits for the browser window, so not on the UI thread.
+            _ = Task.Run(() => BringBrowserToFront(browserProc));
         }
         catch (Exception ex)
         {
