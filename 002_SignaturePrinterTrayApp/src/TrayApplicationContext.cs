@@ -475,14 +475,15 @@ internal class TrayApplicationContext : ApplicationContext
         {
             var now = DateTime.UtcNow;
             // One throttle for all dispatch-error events: the Created and Changed events raised by
-            // a single write produce only one balloon.
+            // a single write produce only one balloon. It is set once the file has been read, so an
+            // event whose read fails leaves the next one through.
             if ((now - _lastDispatchError).TotalSeconds < 5)
             {
                 return;
             }
-            _lastDispatchError = now;
 
             var content = File.ReadAllText(e.FullPath).Trim();
+            _lastDispatchError = now;
             // Expects fields separated by '|' with the file name second: "x|report.pdf" yields
             // "report.pdf". Content without a '|' shows "unknown file".
             var parts = content.Split('|');
