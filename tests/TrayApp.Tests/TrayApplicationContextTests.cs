@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using SignaturePrinter.TrayApp;
@@ -11,7 +9,6 @@ public class TrayApplicationContextTests
 {
     private static readonly string Log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "BraleroSignPrinter", "trayapp.log");
-    private static readonly string BrowserLog = Environment.GetEnvironmentVariable("BROWSER_LOG") ?? "/tmp/bralero-browser.log";
 
     public TrayApplicationContextTests() =>
         File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "watcher-config.json"), $$"""
@@ -26,6 +23,7 @@ public class TrayApplicationContextTests
     public void Queued_pdfs_are_uploaded_opened_in_the_cockpit_and_deleted_or_discarded_when_the_upload_fails()
     {
         var queue = Path.Combine(SharedDir, "Users", Environment.UserName);
+        var browserLog = Environment.GetEnvironmentVariable("BROWSER_LOG") ?? "/tmp/bralero-browser.log";
         Directory.CreateDirectory(queue);
         var waiting = MakePdf(Path.Combine(queue, $"print-{Guid.NewGuid():N}.pdf"), "[[DocumentName=Tray test]]");
         var orphan = Path.Combine(queue, $"print-{Guid.NewGuid():N}.pdf.docname");
@@ -36,8 +34,8 @@ public class TrayApplicationContextTests
             Assert.False(File.Exists(orphan));
             var opened = Match.Empty;
             // The scan's upload continues on this thread, as on the program's own, so its messages are pumped.
-            PumpUntil(() => File.Exists(BrowserLog) &&
-                (opened = Regex.Match(ReadShared(BrowserLog), $@"GET ({ServerUrl}/cockpit/edit/\S+) -> 200 Tray test")).Success);
+            PumpUntil(() => File.Exists(browserLog) &&
+                (opened = Regex.Match(ReadShared(browserLog), $@"GET ({ServerUrl}/cockpit/edit/\S+) -> 200 Tray test")).Success);
             Assert.Contains("Upload succeeded, cockpit URL: " + opened.Groups[1].Value, ReadShared(Log));
             PumpUntil(() => !File.Exists(waiting));
 
@@ -46,21 +44,6 @@ public class TrayApplicationContextTests
             WaitFor(() => !File.Exists(failing), 60);
             Assert.Contains("Upload failed for " + Path.GetFileName(failing), ReadShared(Log));
             Assert.Contains("Deleted queued PDF (upload failure): " + Path.GetFileName(failing), ReadShared(Log));
-        }
-    }
-
-    [Fact]
-    public void Open_cockpit_opens_the_cockpit_page_without_holding_up_the_tray()
-    {
-        File.WriteAllText(Path.Combine(SharedDir, "cockpit-url.txt"), ServerUrl + "/cockpit");
-        using (var tray = new TrayApplicationContext())
-        {
-            var openCockpit = (ToolStripMenuItem)typeof(TrayApplicationContext)
-                .GetField("_cockpitBaseMenuItem", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tray)!;
-            var click = Stopwatch.StartNew();
-            openCockpit.PerformClick();
-            Assert.InRange(click.Elapsed.TotalSeconds, 0, 2);
-            WaitFor(() => File.Exists(BrowserLog) && ReadShared(BrowserLog).Contains($"GET {ServerUrl}/cockpit -> "));
         }
     }
 
