@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using SignaturePrinter.Core;
 using SignaturePrinter.Watcher;
@@ -25,9 +26,15 @@ public class WatcherTests : IDisposable
 
     private FileDispatcherService StartService()
     {
-        var service = new FileDispatcherService(NullLogger<FileDispatcherService>.Instance,
+        var log = Path.GetTempFileName();
+        _cleanup.Add(log);
+        var service = new FileDispatcherService(new Logger<FileDispatcherService>(
+                LoggerFactory.Create(b => b.AddProvider(new FileLoggerProvider(log, 1 << 20)))),
             new WatcherConfig { WatchDirectories = { _watchDir } });
         service.StartAsync(CancellationToken.None).Wait();
+        // The service starts in the background: a print queued before its spooler tracker is
+        // running would leave the queue unseen.
+        WaitFor(() => File.ReadAllText(log).Contains("Ready."));
         return service;
     }
 
