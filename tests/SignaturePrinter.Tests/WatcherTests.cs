@@ -28,8 +28,8 @@ public class WatcherTests : IDisposable
     {
         var log = Path.GetTempFileName();
         _cleanup.Add(log);
-        var service = new FileDispatcherService(new Logger<FileDispatcherService>(
-                LoggerFactory.Create(b => b.AddProvider(new FileLoggerProvider(log, 1 << 20)))),
+        var service = new FileDispatcherService(
+            LoggerFactory.Create(b => b.AddProvider(new FileLoggerProvider(log, 1 << 20))).CreateLogger<FileDispatcherService>(),
             new WatcherConfig { WatchDirectories = { _watchDir } });
         service.StartAsync(CancellationToken.None).Wait();
         // The service starts in the background: a print queued before its spooler tracker is

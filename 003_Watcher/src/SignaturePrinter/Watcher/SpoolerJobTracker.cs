@@ -257,8 +257,9 @@ public sealed class SpoolerJobTracker : IDisposable
             // no empty queue: it throws, so no known job is taken for completed.
             if (!EnumJobs(_printerHandle, 0, 99, 1, buffer, needed, out _, out var count))
             {
-                _logger.LogDebug("EnumJobs failed (Win32={Err}).", Marshal.GetLastWin32Error());
-                throw new Win32Exception(Marshal.GetLastWin32Error());
+                var error = Marshal.GetLastWin32Error();
+                _logger.LogDebug("EnumJobs failed (Win32={Err}).", error);
+                throw new Win32Exception(error);
             }
 
             var structSize = Marshal.SizeOf<JOB_INFO_1>();
