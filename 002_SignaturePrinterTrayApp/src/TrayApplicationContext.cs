@@ -589,9 +589,6 @@ internal class TrayApplicationContext : ApplicationContext
         _trayIcon.BalloonTipText = $"Switching to {environment}...";
         _trayIcon.ShowBalloonTip(2000);
 
-        var refreshTokenPath = AuthenticationService.GetRefreshTokenPath();
-        var serviceName = DispatcherServiceName;
-
         _ = Task.Run(() =>
         {
             try
@@ -606,7 +603,7 @@ internal class TrayApplicationContext : ApplicationContext
                 // 1. Edit watcher-config.json (serviceInstance)
                 // 2. Stop → wait for Stopped → start the dispatcher service
                 var psPath = configPath.Replace("'", "''");
-                var psServiceName = serviceName.Replace("'", "''");
+                var psServiceName = DispatcherServiceName.Replace("'", "''");
                 var scriptPath = Path.Combine(Path.GetTempPath(), "BraleroEnvSwitch.ps1");
                 var script =
                     "$ErrorActionPreference = 'Stop'\r\n" +
