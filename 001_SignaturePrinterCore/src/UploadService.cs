@@ -125,11 +125,7 @@ public class UploadService : IDisposable
                 .GroupBy(s => string.Join("|", new[] { s.SignerName, s.SignerEmail, s.SignerPhone, s.SignerRole }).ToLowerInvariant())
                 .ToList();
 
-            requestBody["signerInfos"] = groupedSigners.Select(g =>
-            {
-                var signatures = g.ToList();
-                return MapSignerInfo(signatures);
-            }).ToList();
+            requestBody["signerInfos"] = groupedSigners.Select(g => MapSignerInfo(g.ToList())).ToList();
             _logger.LogInformation("Including {SignerCount} embedded signer(s) with signature IDs [{Ids}] in upload.",
                 groupedSigners.Count, string.Join(", ", embeddedMetadata.SignerInfos.Select(s => s.SignatureId)));
         }
