@@ -224,8 +224,7 @@ public class FileDispatcherService : BackgroundService
 
                 // Rename output.* -> print-yyyyMMdd-HHmmss-fff.* to guarantee uniqueness
                 var effectivePath = filePath;
-                var origName = Path.GetFileName(filePath);
-                if (origName.StartsWith("output.", StringComparison.OrdinalIgnoreCase))
+                if (fileName.StartsWith("output.", StringComparison.OrdinalIgnoreCase))
                 {
                     var dir = Path.GetDirectoryName(filePath)!;
                     var ext = Path.GetExtension(filePath);
@@ -239,7 +238,7 @@ public class FileDispatcherService : BackgroundService
                         File.Move(filePath, uniquePath);
                         _processedFiles.TryRemove(filePath, out _);
                         effectivePath = uniquePath;
-                        _logger.LogInformation("Renamed {Old} -> {New}", origName, uniqueName);
+                        _logger.LogInformation("Renamed {Old} -> {New}", fileName, uniqueName);
                     }
                     catch (IOException ioEx)
                     {
@@ -262,7 +261,7 @@ public class FileDispatcherService : BackgroundService
                         SetFileUserAcl(targetPath, user);
                         // Write the application document name so Cockpit can display it
                         if (!string.IsNullOrWhiteSpace(docName))
-                            File.WriteAllText(targetPath + ".docname", docName!);
+                            File.WriteAllText(targetPath + ".docname", docName);
                         _logger.LogInformation("Dispatched {File} -> {Target} (user: {User}, doc: {Doc})", pdfFileName, targetPath, user, docName);
                     }
                     catch (Exception ex)
