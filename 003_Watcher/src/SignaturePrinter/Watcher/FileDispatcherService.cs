@@ -335,28 +335,28 @@ public class FileDispatcherService : BackgroundService
         try
         {
             var security = new FileInfo(filePath).GetAccessControl(AccessControlSections.Owner);
-            var ownerSid = security.GetOwner(typeof(NTAccount))?.Value; // e.g. "DOMAIN\\User"
+            var ownerAccount = security.GetOwner(typeof(NTAccount))?.Value; // e.g. "DOMAIN\\User"
 
-            if (string.IsNullOrEmpty(ownerSid))
+            if (string.IsNullOrEmpty(ownerAccount))
                 return null;
 
             // Skip SYSTEM / builtin service accounts — they are not real users
-            if (ownerSid.EndsWith("\\SYSTEM", StringComparison.OrdinalIgnoreCase) ||
-                ownerSid.EndsWith("\\Administrators", StringComparison.OrdinalIgnoreCase) ||
-                ownerSid.StartsWith("S-1-", StringComparison.Ordinal))
+            if (ownerAccount.EndsWith("\\SYSTEM", StringComparison.OrdinalIgnoreCase) ||
+                ownerAccount.EndsWith("\\Administrators", StringComparison.OrdinalIgnoreCase) ||
+                ownerAccount.StartsWith("S-1-", StringComparison.Ordinal))
             {
-                _logger.LogDebug("File owner is {Owner} — trying event log next.", ownerSid);
+                _logger.LogDebug("File owner is {Owner} — trying event log next.", ownerAccount);
                 return null;
             }
 
-            var username = ownerSid.Contains('\\')
-                ? ownerSid.Split('\\').Last()
-                : ownerSid;
+            var username = ownerAccount.Contains('\\')
+                ? ownerAccount.Split('\\').Last()
+                : ownerAccount;
 
             if (string.IsNullOrWhiteSpace(username) || username.Length < 2 ||
                 !Regex.IsMatch(username, @"^[a-zA-Z0-9._\-]+$"))
             {
-                _logger.LogDebug("File owner resolved to invalid username '{User}' (from {Owner}) — trying event log next.", username, ownerSid);
+                _logger.LogDebug("File owner resolved to invalid username '{User}' (from {Owner}) — trying event log next.", username, ownerAccount);
                 return null;
             }
 
