@@ -21,7 +21,7 @@ public class FileDispatcherService : BackgroundService
 
     // Event Log fallback (used when spooler tracker is unavailable)
     private const int EvtProp_JobId    = 0; // uint32 – print job ID
-    private const int EvtProp_UserName = 2; // string – e.g. "DOMAIN\Bruger"
+    private const int EvtProp_UserName = 2; // string – e.g. "DOMAIN\User"
     private const int EvtProp_PrinterName = 4; // string – e.g. "Bralero Sign Printer"
     private readonly ConcurrentDictionary<uint, byte> _claimedEventJobIds = new();
 
@@ -302,7 +302,7 @@ public class FileDispatcherService : BackgroundService
     // Returns (userName, documentName).
     private (string? userName, string? docName) GetPrintJobOwner(string filePath, DateTime fileTimeUtc)
     {
-        // FIFO-Claim vom Spooler — primary method in a multigang environment.
+        // FIFO claim from the spooler — the primary method where several users print.
         // Use a 5s wait so the spooler can catch up with the file creation.
         if (_spoolerTracker != null)
         {
@@ -387,7 +387,7 @@ public class FileDispatcherService : BackgroundService
             };
 
             // Find the unclaimed event 307 whose timestamp is closest to the file's timestamp.
-            // Do NOT break on the first match – episodically a different user's event can arrive.
+            // Do NOT break on the first match – now and then a different user's event can arrive.
             (uint JobId, string UserName, double DeltaSec)? bestMatch = null;
 
             int totalScanned = 0;
