@@ -251,8 +251,7 @@ public class FileDispatcherService : BackgroundService
                 if (user != null)
                 {
                     var userDir = Path.Combine(UsersDir, user);
-                    if (Directory.CreateDirectory(userDir).LinkTarget != null)
-                        throw new IOException($"{userDir} links elsewhere; nothing is dispatched into it.");
+                    CreateUnlinkedDirectory(userDir);
                     SetDirUserAcl(userDir, user);
                     var targetPath = Path.Combine(userDir, pdfFileName);
                     try
@@ -273,8 +272,7 @@ public class FileDispatcherService : BackgroundService
                 {
                     // Park the file so the print job is not lost
                     var unknownDir = Path.Combine(UsersDir, "_unknown");
-                    if (Directory.CreateDirectory(unknownDir).LinkTarget != null)
-                        throw new IOException($"{unknownDir} links elsewhere; nothing is parked in it.");
+                    CreateUnlinkedDirectory(unknownDir);
                     var fallbackPath = Path.Combine(unknownDir, pdfFileName);
                     try
                     {
@@ -625,6 +623,14 @@ public class FileDispatcherService : BackgroundService
         {
             _logger.LogWarning(ex, "Failed to write dispatch error notification.");
         }
+    }
+
+    // Creates a folder under the users root and refuses one that links elsewhere, so no PDF is
+    // moved out of the users root through a link.
+    private static void CreateUnlinkedDirectory(string dirPath)
+    {
+        if (Directory.CreateDirectory(dirPath).LinkTarget != null)
+            throw new IOException($"{dirPath} links elsewhere; nothing is put in it.");
     }
 
     // Grants full control on watcher-created files so the signer (running as the signing user) can
